@@ -31,8 +31,10 @@ internal static class PrinterCapture
         finally
         {
             // Runs on success and failure alike; after a successful move the partial name no
-            // longer exists, so only an abandoned copy is removed.
+            // longer exists, so only an abandoned copy is removed. A PDF whose spool could not be
+            // truncated is removed too, as the job stays in the spool and is captured again.
             if (File.Exists(partial)) File.Delete(partial);
+            if (captured == null && File.Exists(final)) File.Delete(final);
         }
         return captured;
     }
